@@ -67,6 +67,7 @@ namespace MelsaNex.PCPOS
         public bool Open()
         {
             socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.IP);
+            socket.ReceiveTimeout = socket.SendTimeout = this.timeOut;
             socket.Connect(host, this.port);
             this.IsOpen = true;
             return this.IsOpen;

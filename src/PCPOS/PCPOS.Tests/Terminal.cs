@@ -39,8 +39,10 @@ namespace MelsaNex.PCPOS.Tests
                         lock (Requests)
                             Requests.Add(request);
                         var reply = answer(request);
-                        if (reply != null)
-                            client.GetStream().Write(Encoding.UTF8.GetBytes(reply), 0, Encoding.UTF8.GetByteCount(reply));
+                        if (reply == null)
+                            continue;
+                        var bytes = Encoding.UTF8.GetBytes(reply);
+                        client.GetStream().Write(bytes, 0, bytes.Length);
                     }
                 }
             }

@@ -63,20 +63,27 @@ namespace MelsaNex.PCPOS.Tests
                     "\"Amount\":\"12000\"", "\"DateTime\":\"2026/12/10 10:00:00\"", "\"PAN\":\"603799******7890\"", "\"ResponseCode\":\"00\"",
                     "\"RRN\":\"261210000007\"", "\"Stan\":\"000007\"", "\"SVC\":\"42\"", "\"EntryType\":\"swipe\"" })
                     Assert.Contains(expected, json);
+
+                PosCommander.Instance.Purchase("a<b>&c", "1000", false, "<1>", "Tom & Co", "R&D");
+                Assert.Contains("<cpml><data>a&lt;b&gt;&amp;c</data><command><purchase><amount>1000</amount><carid>&lt;1&gt;</carid>" +
+                    "<carholdername>Tom &amp; Co</carholdername><billsubject>R&amp;D</billsubject>", terminal.Requests[1]);
             }
         }
 
         [Fact]
         public void BalanceInquiryAnswersTheBalance()
         {
-            using (var terminal = Connected(Answer("<data>b-1</data>", Ok + "<transdetails><rescode>00</rescode><amount>4988000</amount></transdetails>")))
+            using (var terminal = Connected(Answer("<data>مانده</data>", Ok + "<transdetails><rescode>00</rescode><amount>4988000</amount></transdetails>")))
             {
-                var response = PosCommander.Instance.BalanceInquiry("b-1", false);
+                var response = PosCommander.Instance.BalanceInquiry("مانده", false);
 
-                Assert.Contains("<data>b-1</data><command><balance><print>no</print></balance>", terminal.Requests[0]);
+                Assert.Contains("<data>مانده</data><command><balance><print>no</print></balance>", terminal.Requests[0]);
                 Assert.True(response.Success);
-                Assert.Equal("b-1", response.AdditionalData);
+                Assert.Equal("مانده", response.AdditionalData);
                 Assert.Equal("4988000", response.TransactionInfo.Amount);
+
+                PosCommander.Instance.BalanceInquiry("a<b>&c", false);
+                Assert.Contains("<data>a&lt;b&gt;&amp;c</data>", terminal.Requests[1]);
             }
         }
 
@@ -91,6 +98,9 @@ namespace MelsaNex.PCPOS.Tests
                     terminal.Requests[0]);
                 Assert.Contains("\"Success\":true", json);
                 Assert.Contains("\"Stan\":\"000008\"", json);
+
+                PosCommander.Instance.BillPayment("a<b>&c", "1", "2", false);
+                Assert.Contains("<data>a&lt;b&gt;&amp;c</data>", terminal.Requests[1]);
             }
         }
 
@@ -143,6 +153,9 @@ namespace MelsaNex.PCPOS.Tests
 
                 Assert.Contains("<print><lang>fa</lang><barcode>yes</barcode><text>6219861</text></print>", terminal.Requests[0]);
                 Assert.Contains("<print><lang>en</lang><barcode>no</barcode><text>Thank you</text></print>", terminal.Requests[1]);
+
+                PosCommander.Instance.PrintText("Salt & <b>", Language.en);
+                Assert.Contains("<text>Salt &amp; &lt;b&gt;</text>", terminal.Requests[2]);
             }
         }
 

@@ -43,13 +43,14 @@ namespace MelsaNex.PCPOS.Tests
                 var json = Task.Run(() => new ActiviX().GetPosInfo());
 
                 Assert.Contains("<status/><posinfo/></response>", ReadFrame(terminal));
-                var reply = Encoding.ASCII.GetBytes("<cpml><response><status><success>yes</success></status>" +
-                    "<posinfo><terminalid>10293847</terminalid></posinfo></response></cpml>");
+                var reply = Encoding.UTF8.GetBytes("<cpml><response><status><success>yes</success></status>" +
+                    "<posinfo><terminalid>10293847</terminalid><merchant><name>فروشگاه</name></merchant></posinfo></response></cpml>");
                 terminal.Write(new byte[] { 5, 2, 1, (byte)(reply.Length % 256), (byte)(reply.Length / 256) }, 0, 5);
                 terminal.Write(reply, 0, reply.Length);
 
                 string answer = await json;
                 Assert.Contains("\"TerminalId\":\"10293847\"", answer);
+                Assert.Contains("\"MerchantName\":\"فروشگاه\"", answer);
                 Assert.Contains("\"Success\":true", answer);
             }
         }

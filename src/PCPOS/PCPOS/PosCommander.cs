@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using System.Configuration;
 using System.Xml;
+using System.Security;
 using System.Runtime.InteropServices;
 
 namespace MelsaNex.PCPOS
@@ -84,7 +85,7 @@ namespace MelsaNex.PCPOS
             string xmlCommand = string.Format("<cpml><data>{0}</data>" +
                 "<command><balance><print>{1}</print></balance>" +               
                 "<response><respid>{2}</respid><status/><transdetails/><posinfo/></response>" +
-                "</command></cpml>", additionalData, print ? "yes" : "no", responseId);
+                "</command></cpml>", SecurityElement.Escape(additionalData), print ? "yes" : "no", responseId);
 
             return SendCommandAndGetResponse(xmlCommand);
         }
@@ -112,7 +113,7 @@ namespace MelsaNex.PCPOS
             string xmlCommand = string.Format("<cpml><data>{0}</data>" +
                 "<command><billpayment><billid>{1}</billid><paymentid>{2}</paymentid><print>{3}</print></billpayment>" +              
                 "<response><respid>{4}</respid><status/><transdetails/><posinfo/></response>" +
-                "</command></cpml>", additionalData, billId, paymentId, print ? "yes" : "no", responseId);
+                "</command></cpml>", SecurityElement.Escape(additionalData), billId, paymentId, print ? "yes" : "no", responseId);
 
             return SendCommandAndGetResponse(xmlCommand);
         }
@@ -428,7 +429,7 @@ namespace MelsaNex.PCPOS
             int responseId = random.Next(100000, 999999);
             string xmlCommand = string.Format("<cpml>" +
                 "<command><print><lang>{0}</lang><barcode>no</barcode><text>{1}</text></print>" +              
-                "<response><respid>{2}</respid><status /></response></command></cpml>", lang.ToString(), text, responseId);
+                "<response><respid>{2}</respid><status /></response></command></cpml>", lang.ToString(), SecurityElement.Escape(text), responseId);
             return SendCommandAndGetResponse(xmlCommand);
         }
 
@@ -452,7 +453,8 @@ namespace MelsaNex.PCPOS
                 "<command><purchase><amount>{1}</amount><carid>{2}</carid><carholdername>{3}</carholdername>" +
                 "<billsubject>{4}</billsubject><print>{5}</print></purchase>" +
                 "<response><respid>{6}</respid><status/><posinfo/><transdetails/></response>" +
-                "</command></cpml>", additionalData, amount, carId, carOwner, subject, print ? "yes" : "no", responseId);
+                "</command></cpml>", SecurityElement.Escape(additionalData), amount, SecurityElement.Escape(carId),
+                SecurityElement.Escape(carOwner), SecurityElement.Escape(subject), print ? "yes" : "no", responseId);
 
             return SendCommandAndGetResponse(xmlCommand);
         }

@@ -63,7 +63,7 @@ namespace MelsaNex.PCPOS
                     data[i] = (byte)serialPort.ReadByte();
                 }
 
-                return Encoding.ASCII.GetString(data);
+                return Encoding.UTF8.GetString(data);
             }
             catch (Exception)
             {

@@ -37,7 +37,7 @@ namespace MelsaNex.PCPOS
 
                 c = socket.Receive(data);
 
-                return Encoding.ASCII.GetString(data, 0, c);
+                return Encoding.UTF8.GetString(data, 0, c);
 
             }
             catch (Exception)

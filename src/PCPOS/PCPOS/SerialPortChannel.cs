@@ -1,7 +1,6 @@
 using System;
 using System.Text;
 using System.IO.Ports;
-using System.Linq;
 
 namespace MelsaNex.PCPOS
 {
@@ -15,7 +14,7 @@ namespace MelsaNex.PCPOS
         {
             serialPort.Parity = Parity.None;
             serialPort.StopBits = StopBits.One;
-            serialPort.ReadBufferSize = 10 * 1024;//10*1024
+            serialPort.ReadBufferSize = 10 * 1024;
             serialPort.WriteTimeout = 2 * 60 * 1000;
         }
 
@@ -103,10 +102,10 @@ namespace MelsaNex.PCPOS
         {
             try
             {
-                int flag = 0;
+                int attempts = 0;
                 byte[] sendArray = new byte[6];
 
-                while (flag < 3)
+                while (attempts < 3)
                 {
                     byte[] data = Encoding.UTF8.GetBytes(command);
 
@@ -131,7 +130,7 @@ namespace MelsaNex.PCPOS
 
                     serialPort.Write(sendArray, 0, 4);
                     serialPort.Write(data, 0, data.Length);
-                    serialPort.Write(sendArray.Skip(4).ToArray(), 0, 2);
+                    serialPort.Write(sendArray, 4, 2);
 
                     byte reply = (byte)serialPort.ReadByte();
 
@@ -141,10 +140,10 @@ namespace MelsaNex.PCPOS
                         break;
                     }
 
-                    flag++;
+                    attempts++;
                 }
 
-                if (flag == 3)
+                if (attempts == 3)
                 {
                     return 1;
                 }

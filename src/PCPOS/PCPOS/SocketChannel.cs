@@ -32,12 +32,11 @@ namespace MelsaNex.PCPOS
         {
             try
             {
-                int c = 0;
                 byte[] data = new byte[20 * 1024];
 
-                c = socket.Receive(data);
+                int received = socket.Receive(data);
 
-                return Encoding.UTF8.GetString(data, 0, c);
+                return Encoding.UTF8.GetString(data, 0, received);
 
             }
             catch (Exception)

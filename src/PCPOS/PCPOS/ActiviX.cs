@@ -35,7 +35,7 @@ namespace MelsaNex.PCPOS
 
         public string GetPosInfo()
         {
-            MelsaNex.PCPOS.Response response = PosCommander.Instance.GetPosInfo();
+            Response response = PosCommander.Instance.GetPosInfo();
             System.Web.Script.Serialization.JavaScriptSerializer Serializer
                 = new System.Web.Script.Serialization.JavaScriptSerializer();
             return Serializer.Serialize(response);

@@ -217,7 +217,7 @@ namespace MelsaNex.PCPOS
         public bool Init(string host, int timeOut)
         {
             channel = new SocketChannel();
-            channel.Init(new string[] { host.ToString(), timeOut.ToString()});
+            channel.Init(new string[] { host, timeOut.ToString()});
             var isOpen = Open();
             Close();
             return isOpen;
@@ -244,9 +244,7 @@ namespace MelsaNex.PCPOS
         /// <returns></returns>
         public ICSharpServiceResponse LastPcPosTransaction()
         {
-            Random random = new Random((int)(DateTime.Now.Ticks / 1000));
-            int responseId = random.Next(1000, 9999);
-            string xmlCommand = string.Format("R" );
+            string xmlCommand = "R";
             return SendCommandAndGetResponse(xmlCommand);
         }
         /// <summary>
@@ -302,9 +300,7 @@ namespace MelsaNex.PCPOS
                     response.AdditionalData = GetNodeInfo(ResponseXML, NODE_ADDITIONAL);
                 }
 
-                bool success = GetNodeInfo(ResponseXML, NODE_SUCCESS) == "yes";
-
-                response.Success = success;
+                response.Success = GetNodeInfo(ResponseXML, NODE_SUCCESS) == "yes";
 
                 if (!response.Success)
                 {
@@ -476,10 +472,10 @@ namespace MelsaNex.PCPOS
             {
                 if (channel.SendCommand(command) == 0)
                 {
-                    string ioLog = channel.GetResponse();
-                    if (!string.IsNullOrEmpty(ioLog))
+                    string responseXml = channel.GetResponse();
+                    if (!string.IsNullOrEmpty(responseXml))
                     {
-                        response = ParseResponse(ioLog);
+                        response = ParseResponse(responseXml);
                         if (response == null)
                         {
                             response = new Response();
